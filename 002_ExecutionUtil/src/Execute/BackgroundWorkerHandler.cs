@@ -280,8 +280,11 @@ namespace ExecutionUtil.Execute
             StringBuilder builder = new StringBuilder();
 
             // Waits at most 600000 ms, which is 10 minutes. A longer install keeps running after
-            // this returns.
-            process.WaitForExit(600000);
+            // this returns; a process that has exited is waited on until its output is all read.
+            if (process.WaitForExit(600000))
+            {
+                process.WaitForExit();
+            }
 
             return builder.ToString();
         }

@@ -28,10 +28,8 @@ namespace ExecutionUtil.Execute
         public Commander(IMessageable messageableArg, IProgressFactory progressFactory, bool silentMode, Action<bool> showMain)
         {
             this.BackgroundWorkerHandler = new BackgroundWorkerHandler(messageableArg);
-            // Runs before messageable is assigned, so a registry error at this point reports
-            // through a null sink.
-            existsSharePointInstalled = IsSharePointInstalled();
             messageable = messageableArg;
+            existsSharePointInstalled = IsSharePointInstalled();
             this.silentMode = silentMode;
             showMainAction = showMain;
             instance = this;
