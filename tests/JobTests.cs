@@ -41,7 +41,8 @@ namespace Tests
         }
 
         /// <summary>
-        /// Runs a built program with mono, as a user starts it, and returns what it printed.
+        /// Runs a built program, named after its project folder less the number, with mono, as a
+        /// user starts it, and returns what it printed.
         /// </summary>
         private static string Run(string project, string arguments, string folder = ".", string registryPath = null)
         {
