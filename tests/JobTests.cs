@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Concurrent;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using ConsoleBootstrapper;
 using ConsoleBootstrapper.ViewModel;
+using ControlPointBootStrapper;
 using ExecutionUtil;
 using ExecutionUtil.Execute;
 using Microsoft.Win32;
@@ -65,6 +68,33 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// Queues a worker's event posts and runs them in order on the test's thread once it calls
+        /// Run, as a window's dispatcher does, until the worker has completed.
+        /// </summary>
+        private class DispatcherContext : SynchronizationContext
+        {
+            private readonly BlockingCollection<Action> posts = new BlockingCollection<Action>();
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                posts.Add(() => callback(state));
+            }
+
+            public override void OperationCompleted()
+            {
+                posts.CompleteAdding();
+            }
+
+            public void Run()
+            {
+                foreach (Action post in posts.GetConsumingEnumerable())
+                {
+                    post();
+                }
+            }
+        }
+
         private static void InstallControlPoint()
         {
             Process.Start(new ProcessStartInfo("sh", string.Format("\"{0}\"", Path.Combine(Root, "stubs", "install-controlpoint.sh"))) { UseShellExecute = false }).WaitForExit();
@@ -116,11 +146,13 @@ namespace Tests
         }
 
         [Fact]
-        public void ReadGuideUnpacksGuideToTempFolder()
+        public void ReadGuideUnpacksGuideToTempFolderAndOpensIt()
         {
             File.Delete(Guide);
             new MainConsole().Commander.ReadGuideCommand.Execute(null);
             Assert.StartsWith("%PDF", File.ReadAllText(Guide));
+            // Mono here hands a document to no viewer, so the open ends in the missing reader message.
+            Assert.Contains("Please ensure that you have Adobe Reader installed", console.ToString());
         }
 
         [Fact]
@@ -128,6 +160,15 @@ namespace Tests
         {
             new MainConsole().Commander.InstallCPCommand.Execute("/given");
             Assert.Contains("installer stand-in started with: /given", console.ToString());
+
+            // Out of silent mode, unpacking to a full path reports 100 before the launch does.
+            var context = new DispatcherContext();
+            SynchronizationContext.SetSynchronizationContext(context);
+            var handler = new BackgroundWorkerHandler(ConsoleMessageble.Instance);
+            handler.SetupBackgroundWorker("ControlPoint.exe", true, false, new ConsoleProgress(), MainConsole.HideConsole, "/async", null, Path.GetFullPath("ControlPoint.exe"));
+            handler.RunBackgroundWorker(false);
+            context.Run();
+            Assert.Contains("installer stand-in started with: /async", console.ToString());
         }
 
         [Fact]

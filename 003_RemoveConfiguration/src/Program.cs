@@ -104,13 +104,15 @@ namespace RemoveConfiguration
             {
                 string _uninstallFileLocationKey = regKeyString + productCode;
                 // A null key means this product code is not registered in this view.
-                RegistryKey reg_key = Registry.LocalMachine.OpenSubKey(_uninstallFileLocationKey);
-                if (reg_key != null)
+                using (RegistryKey reg_key = Registry.LocalMachine.OpenSubKey(_uninstallFileLocationKey))
                 {
-                    Object value = reg_key.GetValue("InstallLocation");
+                    if (reg_key != null)
+                    {
+                        Object value = reg_key.GetValue("InstallLocation");
 
-                    if (value != null)
-                        return value.ToString();
+                        if (value != null)
+                            return value.ToString();
+                    }
                 }
 
             }

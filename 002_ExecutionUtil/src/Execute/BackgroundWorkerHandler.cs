@@ -179,7 +179,7 @@ namespace ExecutionUtil.Execute
                 throw new FileNotFoundException(string.Format("'{0}' file not found", path));
             }
 
-            // The guide stops here: the file is unpacked but not opened.
+            // An unpack-only job stops here: the file is unpacked but not opened.
             if (backgroundWorker.JustUnpackEmbeddedResource) return string.Empty;
 
             bool isExe;
@@ -216,7 +216,7 @@ namespace ExecutionUtil.Execute
             {
                 isExe = false;
 
-                // With UseShellExecute true, Start throws if redirection is requested.
+                // With UseShellExecute true, nothing is redirected, as Start would throw.
                 // LoadReadGuide catches Win32Exception separately for the case where no program
                 // handles the file.
                 process = new Process
@@ -225,9 +225,6 @@ namespace ExecutionUtil.Execute
                     {
                         WindowStyle = ProcessWindowStyle.Normal,
                         CreateNoWindow = true,
-                        RedirectStandardError = true,
-                        RedirectStandardOutput = true,
-                        RedirectStandardInput = true,
                         UseShellExecute = true,
                         FileName = path,
                         Arguments = backgroundWorker.Arguments
@@ -276,7 +273,11 @@ namespace ExecutionUtil.Execute
             // In async mode, a 100 report closes the progress and hides the main window.
             ReportProgress(backgroundWorker, 100);
 
-            process.BeginOutputReadLine();
+            if (isExe)
+            {
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
+            }
             StringBuilder builder = new StringBuilder();
 
             // Waits at most 600000 ms, which is 10 minutes. A longer install keeps running after
@@ -285,6 +286,7 @@ namespace ExecutionUtil.Execute
             {
                 process.WaitForExit();
             }
+            process.Dispose();
 
             return builder.ToString();
         }
@@ -307,10 +309,15 @@ namespace ExecutionUtil.Execute
 		void BackgroundWorkerExtProgressChanged(object sender, ProgressChangedEventArgs progressChangedEvent)
 		{
 		    var backgroundWorker = (BackgroundWorkerExt)sender;
+			// Any report of 100, including the one from the unpack step, closes the progress and
+			// nulls it, so later reports have no progress to show.
+			if (progress == null)
+			{
+			    return;
+			}
+
 			progress.SetPercent(backgroundWorker.FileName, progressChangedEvent.ProgressPercentage);
             
-			// Any report of 100, including the one from the unpack step, closes the progress and
-			// nulls it. Later SetPercent calls would then fail on the null.
 			if (progressChangedEvent.ProgressPercentage == 100)
 			{
 			    if (backgroundWorker.FileName.EndsWith(".exe") || backgroundWorker.FileName.EndsWith(".msi"))

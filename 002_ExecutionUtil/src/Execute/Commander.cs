@@ -108,8 +108,7 @@ namespace ExecutionUtil.Execute
         }
 
         /// <summary>
-        /// The final true, true arguments unpack only. The guide is written to the temp folder and
-        /// not opened.
+        /// The guide is written to the temp folder and opened from there.
         /// </summary>
         public void LoadReadGuide(object parameter)
         {
@@ -118,7 +117,7 @@ namespace ExecutionUtil.Execute
             {
                 if (BackgroundWorkerHandler.Cleanup(fileName))
                 {
-                    BackgroundWorkerHandler.SetupBackgroundWorker(fileName, false, silentMode, progressFactory.CreateProgress(), showMainAction, null, null, null, true, true);
+                    BackgroundWorkerHandler.SetupBackgroundWorker(fileName, false, silentMode, progressFactory.CreateProgress(), showMainAction, null, null, null, true, false);
                     BackgroundWorkerHandler.RunBackgroundWorker(silentMode);
                 }
             }
@@ -295,18 +294,22 @@ namespace ExecutionUtil.Execute
         {
             try
             {
-                var uninstallKey = Registry.LocalMachine.OpenSubKey(regKeyString);
-
-                // search Uninstall key for product code
-                var subKeyNames = uninstallKey.GetSubKeyNames();
-                foreach (var subKeyName in subKeyNames)
+                using (var uninstallKey = Registry.LocalMachine.OpenSubKey(regKeyString))
                 {
-                    if (subKeyName != null && subKeyName.ToString().ToUpper() == productCode.ToUpper())
+                    // search Uninstall key for product code
+                    var subKeyNames = uninstallKey.GetSubKeyNames();
+                    foreach (var subKeyName in subKeyNames)
                     {
-                        object installLocation = Registry.LocalMachine.OpenSubKey(regKeyString + subKeyName).GetValue("InstallLocation");
-                        if (installLocation != null)
+                        if (subKeyName != null && subKeyName.ToString().ToUpper() == productCode.ToUpper())
                         {
-                            return installLocation.ToString();
+                            using (var productKey = Registry.LocalMachine.OpenSubKey(regKeyString + subKeyName))
+                            {
+                                object installLocation = productKey.GetValue("InstallLocation");
+                                if (installLocation != null)
+                                {
+                                    return installLocation.ToString();
+                                }
+                            }
                         }
                     }
                 }
