@@ -44,12 +44,12 @@ namespace Tests
         }
 
         /// <summary>
-        /// Runs a built program, named after its project folder less the number, with mono, as a
-        /// user starts it, and returns what it printed.
+        /// Runs a built program, named after its project folder, with mono, as a user starts it,
+        /// and returns what it printed.
         /// </summary>
         private static string Run(string project, string arguments, string folder = ".", string registryPath = null)
         {
-            string program = Path.Combine(Root, project, "bin", Output.Parent.Name, "net48", project.Substring(4) + ".exe");
+            string program = Path.Combine(Root, project, "bin", Output.Parent.Name, "net48", project + ".exe");
             var startInfo = new ProcessStartInfo("mono", string.Format("\"{0}\" {1}", program, arguments))
             {
                 UseShellExecute = false,
@@ -112,7 +112,7 @@ namespace Tests
         public void InstallRunsInstallerThenToolWithCopiedSettings()
         {
             InstallControlPoint();
-            string text = Run("001_ConsoleBootstrapper", "");
+            string text = Run("ConsoleBootstrapper", "");
             int installer = text.IndexOf("installer stand-in started with: /silent /log");
             Assert.InRange(installer, 0, text.IndexOf("configuration stand-in started with: \n"));
             Assert.Contains("XCSQLUserLogin=", text);
@@ -122,7 +122,7 @@ namespace Tests
         public void RepairRunsOnlyToolWithCopiedSettings()
         {
             InstallControlPoint();
-            string text = Run("001_ConsoleBootstrapper", "-r");
+            string text = Run("ConsoleBootstrapper", "-r");
             Assert.Contains("configuration stand-in started with: -r", text);
             Assert.Contains("XCSQLUserLogin=", text);
             Assert.DoesNotContain("installer stand-in", text);
@@ -132,7 +132,7 @@ namespace Tests
         public void UninstallRunsToolThenInstallerWithRemove()
         {
             InstallControlPoint();
-            string text = Run("001_ConsoleBootstrapper", "-u");
+            string text = Run("ConsoleBootstrapper", "-u");
             int tool = text.IndexOf("configuration stand-in started with: -u");
             Assert.InRange(tool, 0, text.IndexOf("installer stand-in started with: /silent /log"));
             Assert.Matches("installer stand-in started with: /silent /log.* /remove /SILENT_MODE=1", text);
@@ -142,7 +142,7 @@ namespace Tests
         public void RemoveConfigurationStartsToolWithUninstallSwitch()
         {
             InstallControlPoint();
-            Assert.Contains("configuration stand-in started with: -u", Run("003_RemoveConfiguration", "", Features));
+            Assert.Contains("configuration stand-in started with: -u", Run("RemoveConfiguration", "", Features));
         }
 
         [Fact]
@@ -190,7 +190,7 @@ namespace Tests
         [Fact]
         public void RegistryErrorIsReportedAndBootstrapperGoesOn()
         {
-            string text = Run("001_ConsoleBootstrapper", "-r", registryPath: "/dev/null/registry");
+            string text = Run("ConsoleBootstrapper", "-r", registryPath: "/dev/null/registry");
             Assert.Contains("Error: An error occurred while verifying SharePoint installation in the machine.", text);
             Assert.Contains("You must install ControlPoint before running the ControlPoint Configuration Wizard.", text);
         }
@@ -198,7 +198,7 @@ namespace Tests
         [Fact]
         public void NotInstalledIsReported()
         {
-            Assert.Contains("Installation Directory Not Found.", Run("003_RemoveConfiguration", ""));
+            Assert.Contains("Installation Directory Not Found.", Run("RemoveConfiguration", ""));
             new MainConsole().Commander.DeployCPConfigurationCommand.Execute(null);
             Assert.Contains("You must install ControlPoint before running", console.ToString());
         }
@@ -236,7 +236,7 @@ namespace Tests
             SetInstallLocation(Uninstall64Bit + Constants.BRABEFEN_PRODUCT_CODE, Path.GetFullPath("C:/Program Files/Brabefen/ControlPoint") + "\\");
             new MainConsole().Commander.DeployCPConfigurationCommand.Execute("-r");
             Assert.Contains("configuration stand-in started with: -r", console.ToString());
-            Assert.Contains("configuration stand-in started with: -u", Run("003_RemoveConfiguration", "", Features));
+            Assert.Contains("configuration stand-in started with: -u", Run("RemoveConfiguration", "", Features));
         }
 
         [Fact]
