@@ -102,9 +102,8 @@ namespace RemoveConfiguration
         {
             try
             {
-                string _uninstallFileLocationKey = regKeyString + productCode;
                 // A null key means this product code is not registered in this view.
-                using (RegistryKey reg_key = Registry.LocalMachine.OpenSubKey(_uninstallFileLocationKey))
+                using (RegistryKey reg_key = Registry.LocalMachine.OpenSubKey(regKeyString + productCode))
                 {
                     if (reg_key != null)
                     {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.ComponentModel;
 using System.Reflection;
 using System.Diagnostics;
-using System.Text;
 
 
 namespace ExecutionUtil.Execute
@@ -105,8 +104,7 @@ namespace ExecutionUtil.Execute
 
         private void BackgroundWorkerExtDoWork(object sender, DoWorkEventArgs e)
         {
-            string installationInfo = BackgroundWorkerExtDoWork((BackgroundWorkerExt)sender);
-            e.Result = installationInfo;
+            e.Result = BackgroundWorkerExtDoWork((BackgroundWorkerExt)sender);
         }
 
         /// <summary>
@@ -124,14 +122,12 @@ namespace ExecutionUtil.Execute
 
             if (backgroundWorker.EmbeddedResource)
             {
-                Assembly _assembly = Assembly.GetExecutingAssembly();
-
                 try
                 {
 
                     // The resource name is the namespace prefix plus the file name, so a renamed
                     // file must keep its embedded resource name in step.
-                    Stream installResource = _assembly.GetManifestResourceStream(string.Format("ExecutionUtil.Setups.{0}", backgroundWorker.FileName));
+                    Stream installResource = Assembly.GetExecutingAssembly().GetManifestResourceStream(string.Format("ExecutionUtil.Setups.{0}", backgroundWorker.FileName));
 
                     if (installResource != null)
                     {
@@ -278,7 +274,6 @@ namespace ExecutionUtil.Execute
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
             }
-            StringBuilder builder = new StringBuilder();
 
             // Waits at most 600000 ms, which is 10 minutes. A longer install keeps running after
             // this returns; a process that has exited is waited on until its output is all read.
@@ -288,7 +283,7 @@ namespace ExecutionUtil.Execute
             }
             process.Dispose();
 
-            return builder.ToString();
+            return string.Empty;
         }
 
         /// <summary>

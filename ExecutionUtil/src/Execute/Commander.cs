@@ -300,7 +300,7 @@ namespace ExecutionUtil.Execute
                     var subKeyNames = uninstallKey.GetSubKeyNames();
                     foreach (var subKeyName in subKeyNames)
                     {
-                        if (subKeyName != null && subKeyName.ToString().ToUpper() == productCode.ToUpper())
+                        if (subKeyName != null && subKeyName.ToUpper() == productCode.ToUpper())
                         {
                             using (var productKey = Registry.LocalMachine.OpenSubKey(regKeyString + subKeyName))
                             {
